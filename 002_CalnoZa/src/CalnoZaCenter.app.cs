@@ -41,20 +41,15 @@ namespace CalnoZa {
       foreach (string[] t in new string[][] { new string[]{"system","跟随系统"}, new string[]{"light","浅色"}, new string[]{"dark","深色"} }) {
         string pref = t[0];
         var b = new Button { Content = t[1], Style = (Style)Theme.Res["Seg"], Tag = pref };
-        // themeMode applies to the centre's own look at once, before any save. The loop then marks
-        // only the button whose Tag matches pref as active.
-        b.Click += delegate { Settings["themeMode"] = pref; Theme.Apply(pref); ThemeSeg.Tag = pref;
-          foreach (UIElement el in ThemeSeg.Children) { var bt = el as Button; var active = bt.Tag as string == pref;
-            bt.Background = active ? Theme.Br("Accent") : null; bt.Foreground = Theme.Br(active ? "Surface" : "Text"); } };
+        // The centre's own look applies at once and is saved on its own, before any 保存并生效;
+        // ApplyThemeFromSettings marks the button whose Tag matches pref.
+        b.Click += delegate { SetThemePref(pref); };
         ThemeSeg.Children.Add(b);
       }
       page.Children.Add(Card("设置中心外观", null, seg));
 
       SettingsError = Msg("err"); SettingsOk = Msg("ok");
-      var btnDeploy = MkBtn("仅重新部署", "BtnGhost", async delegate {
-        SettingsError.Visibility = Visibility.Collapsed; SettingsOk.Visibility = Visibility.Collapsed;
-        if (await Beat("redeploy")) { SetMsgText(SettingsOk, "已提交重新部署，请稍候详情页倒数结束。"); SettingsOk.Visibility = Visibility.Visible; }
-        else { SetMsgText(SettingsError, "无法连接输入法进程。"); SettingsError.Visibility = Visibility.Visible; } });
+      var btnDeploy = MkBtn("仅重新部署", "BtnGhost", delegate { Redeploy(); });
       var btnSave = MkBtn("保存并生效", "BtnPrimary", async delegate { await SaveSettings(); });
       var grd = new Grid() { Margin = new Thickness(0, 14, 0, 4) };
       grd.ColumnDefinitions.Add(new ColumnDefinition()); grd.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
@@ -221,24 +216,6 @@ namespace CalnoZa {
       // the toast asks the user to save.
       Toast("已改为只用「" + SchemaName(id) + "」，记得点「保存并生效」");
     }
-    async Task SaveSettings() {
-      // int.Parse throws if a combo has no selection. FillSelect is expected to have chosen a
-      // value from the 1–9 list and the point list.
-      Settings["pageSize"] = int.Parse(Convert.ToString(SetPageSize.SelectedValue));
-      Settings["fontPoint"] = int.Parse(Convert.ToString(SetFontPoint.SelectedValue));
-      Settings["colorScheme"] = Convert.ToString(SetScheme.SelectedValue);
-      Settings["colorSchemeDark"] = Convert.ToString(SetSchemeDark.SelectedValue);
-      Settings["shiftBehavior"] = Convert.ToString(SetShift.SelectedValue);
-      Settings["horizontal"] = SetHorizontal.IsChecked == true;
-      Settings["inlinePreedit"] = SetInline.IsChecked == true;
-      SettingsError.Visibility = Visibility.Collapsed; SettingsOk.Visibility = Visibility.Collapsed;
-      // All edited values are written into Settings first, and only then is the process told to
-      // save. The Settings object is what gets persisted, so this order matters.
-      bool ok = await Beat("save");
-      if (ok) { SetMsgText(SettingsOk, "设置已保存，正在后台重新部署——输入法会在数秒后自动套用新设置。"); SettingsOk.Visibility = Visibility.Visible; Toast("已保存并应用"); }
-      else { SetMsgText(SettingsError, "保存失败，无法连接输入法进程。"); SettingsError.Visibility = Visibility.Visible; }
-    }
-
     // ========================== 词典 ==========================
     void BuildDict() {
       StackPanel page; var sv = MkView("dict", out page);
@@ -270,28 +247,9 @@ namespace CalnoZa {
 
       DictOk = Msg("ok");
       var btnRefresh = MkBtn("刷新", "BtnGhost", delegate { DictLoaded = false; LoadDict(); });
-      var btnBackupAll = MkBtn("备份全部", "BtnGhost", async delegate {
-        DictError.Visibility = Visibility.Collapsed;
-        if (await Beat("backupAll")) {
-          // The action file is written only after Beat succeeds. Any failure while writing it is
-          // swallowed, because the beat has already carried the request.
-          try { Post(Path.Combine(UIPaths.DataDir, "user_action.json"), new Dictionary<string, object> { { "action", "backupAll" }, { "at", NowMs() } }); } catch {}
-          // The fixed delay gives the input method process time to finish before the list is
-          // reloaded; a shorter wait may show stale data. DictLoaded must be reset first, or
-          // LoadDict returns at once.
-          await Task.Delay(1400); DictLoaded = false; LoadDict();
-          Toast("已备份全部词典，切到调词失效？记得先同步用户资料。");
-        } else { SetMsgText(DictError, "无法连接输入法进程。"); DictError.Visibility = Visibility.Visible; }
-      });
+      var btnBackupAll = MkBtn("备份全部", "BtnGhost", async delegate { await DictBackupAction(); });
       var btnOpen = MkBtn("打开数据目录", "BtnGhost", delegate { OpenDataDirAction(); });
-      var btnSync = MkBtn("同步用户资料", "BtnPrimary", async delegate {
-        DictError.Visibility = Visibility.Collapsed;
-        if (await Beat("syncUser")) {
-          try { Post(Path.Combine(UIPaths.DataDir, "user_action.json"), new Dictionary<string, object> { { "action", "syncUser" }, { "at", NowMs() } }); } catch {}
-          await Task.Delay(1400); DictLoaded = false; LoadDict();
-          SetMsgText(DictOk, "用户资料已同步，词频不会丢失。"); DictOk.Visibility = Visibility.Visible;
-        } else { SetMsgText(DictError, "无法连接输入法进程。"); DictError.Visibility = Visibility.Visible; }
-      });
+      var btnSync = MkBtn("同步用户资料", "BtnPrimary", async delegate { await SyncDicts(); });
       var dgrid = new Grid() { Margin = new Thickness(0, 14, 0, 4) };
       dgrid.ColumnDefinitions.Add(new ColumnDefinition()); dgrid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
       Grid.SetColumn(DictOk, 0); dgrid.Children.Add(DictOk);
@@ -307,22 +265,10 @@ namespace CalnoZa {
       return b;
     }
 
-    async void LoadDict() {
-      // The flag is set before the first await, so a second call made while loading is still in
-      // progress returns early instead of rendering twice.
+    void LoadDict() {
+      // LoadDicts sets DictLoaded once both lists render, so later calls return early.
       if (DictLoaded) return;
-      DictLoaded = true;
-      DictError.Visibility = Visibility.Collapsed;
-      bool running = await Beat("ping");
-      // Keeps the ping result on DictEmpty.Tag. Lists are still read from disk whether or not the
-      // process answered.
-      DictEmpty.Tag = running;
-      var dicts = Read(Path.Combine(UIPaths.DataDir, "user_dicts.json")) as List<Dictionary<string, object>>;
-      // A missing or unreadable JSON file is treated as an empty list, which shows the empty note
-      // instead of throwing.
-      RenderDicts(dicts ?? new List<Dictionary<string, object>>());
-      var snaps = Read(Path.Combine(UIPaths.DataDir, "dict_snapshots.json")) as List<Dictionary<string, object>>;
-      RenderSnaps(snaps ?? new List<Dictionary<string, object>>());
+      LoadDicts();
     }
 
     void RenderDicts(List<Dictionary<string, object>> dicts) {
@@ -341,10 +287,9 @@ namespace CalnoZa {
         ((TextBlock)info.Children[0]).Text = name;
         ((TextBlock)info.Children[1]).Text = FmtSize(Convert.ToInt64(d["bytes"])) + " · 更新于 " + FmtTime(Convert.ToInt64(d["ts"])) + " · 可搜索增删改";
         var edit = MkBtn("编辑", "BtnMini", delegate { OpenDictEditor(name); }); actions.Children.Add(edit);
-        var backup = MkBtn("备份", "BtnMini", async delegate {
-          if (await Beat("backup:" + name)) { try { Post(Path.Combine(UIPaths.DataDir, "user_action.json"), new Dictionary<string, object> { { "action", "backup:" + name }, { "at", NowMs() } }); } catch {} await Task.Delay(1100); DictLoaded = false; LoadDict(); Toast("已备份「" + name + "」"); } } );
+        var backup = MkBtn("备份", "BtnMini", async delegate { await DictBackupAction(name); });
         backup.Margin = new Thickness(6, 0, 0, 0); actions.Children.Add(backup);
-        var export = MkBtn("导出", "BtnMini", delegate { ExportDictAction(name); }); export.Margin = new Thickness(6, 0, 0, 0); actions.Children.Add(export);
+        var export = MkBtn("导出", "BtnMini", delegate { DictExportAction(name); }); export.Margin = new Thickness(6, 0, 0, 0); actions.Children.Add(export);
         DictListPanel.Children.Add(row);
       }
       if (ImportTarget.Items.Count > 0) ImportTarget.SelectedIndex = 0;
@@ -378,16 +323,9 @@ namespace CalnoZa {
         ((TextBlock)info.Children[0]).Text = name; ((TextBlock)info.Children[1]).Text = FmtTime(ts) + " · " + FmtSize(Convert.ToInt64(s["bytes"]));
         // Copies into locals so each button's delegate captures the values of its own row.
         string sf = file; long sts = ts;
-        var restore = MkBtn("恢复", "BtnMini", async delegate {
-          Dictionary<string, object> q = new Dictionary<string, object> { { "ts", sts }, { "file", sf } };
-          // The snapshot key (ts and file) is sent as JSON inside the beat command and repeated in
-          // the action file, so the process can find the exact snapshot.
-          if (await Beat("restore:" + JSON(q))) { try { Post(Path.Combine(UIPaths.DataDir, "user_action.json"), new Dictionary<string, object> { { "action", "restore" }, { "ts", sts }, { "file", sf } }); } catch {} await Task.Delay(1100); DictLoaded = false; LoadDict(); Toast("已恢复快照"); }
-        });
+        var restore = MkBtn("恢复", "BtnMini", async delegate { await DictRestoreAction(sf, sts); });
         actions.Children.Add(restore);
-        var del = MkBtn("删除", "BtnMini", async delegate {
-          Dictionary<string, object> q = new Dictionary<string, object> { { "ts", sts }, { "file", sf } };
-          if (await Beat("deleteSnap:" + JSON(q))) { DictLoaded = false; LoadDict(); Toast("已删除快照"); } } );
+        var del = MkBtn("删除", "BtnMini", async delegate { await DictDeleteSnapshotAction(sf, sts); });
         del.Margin = new Thickness(6, 0, 0, 0); actions.Children.Add(del);
         SnapListPanel.Children.Add(row);
       }

@@ -395,7 +395,7 @@ namespace CalnoZa
             // Unticking remember afterwards does not clear auto sign-in.
             LoginAuto.Click += (s, e) => { if (LoginAuto.IsChecked == true) LoginRemember.IsChecked = true; };
             LoginError = Msg("err");
-            LoginBtn = MkBtn("登 录", "BtnPrimary", async (s, e) => await DoLogin());
+            LoginBtn = MkBtn("登 录", "BtnPrimary", async (s, e) => await Login());
             LoginBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
             StackPanel opts = Row(LoginRemember, LoginAuto);
             opts.Margin = new Thickness(0, 6, 0, 14);
@@ -418,10 +418,10 @@ namespace CalnoZa
             // Enter in password submits
             LoginPassword.KeyDown += (s, e) =>
             {
-                // The returned Task is not awaited, so an exception that escapes DoLogin is not
-                // observed here. DoLogin catches its own exceptions, and e.Handled stops the
+                // The returned Task is not awaited, so an exception that escapes Login is not
+                // observed here. Login catches its own exceptions, and e.Handled stops the
                 // Return key from reaching other handlers.
-                if (e.Key == Key.Return) { e.Handled = true; DoLogin(); }
+                if (e.Key == Key.Return) { e.Handled = true; Login(); }
             };
             LoginAccount.KeyDown += (s, e) =>
             {
@@ -462,12 +462,12 @@ namespace CalnoZa
             sg.Children.Add(c1); sg.Children.Add(c2); sg.Children.Add(c3); sg.Children.Add(c4);
             StatusPanel.Children.Add(sg);
             // ---- cloud sync card ----
-            CloudSyncBtn = MkBtn("同步用户资料", "Btn", async (s, e) => await CloudSyncUserData());
+            CloudSyncBtn = MkBtn("同步用户资料", "Btn", async (s, e) => await CloudSync());
             Button btnOpen = MkBtn("打开数据目录", "BtnGhost", (s, e) => OpenDataDirAction());
-            Button btnLogout = MkBtn("退出登录", "BtnGhost", async (s, e) => await DoLogout());
+            Button btnLogout = MkBtn("退出登录", "BtnGhost", (s, e) => LogoutAction());
             CloudAutoLogin = Toggle("下次自动登录", false);
             CloudAutoLogin.Margin = new Thickness(0, 10, 0, 0);
-            CloudAutoLogin.Click += async (s, e) => await ToggleAutoLogin();
+            CloudAutoLogin.Click += (s, e) => AutoLoginAction();
             CloudAutoHint = T("登录凭据使用 Windows DPAPI 加密保存在本机。", 12, "Muted", FontWeights.Normal);
             CloudAutoHint.Margin = new Thickness(0, 6, 0, 0);
             CloudError = Msg("err");
@@ -552,44 +552,6 @@ namespace CalnoZa
         }
 
         // ---------------------------------------------------------- cloud actions ----------------------------------------------------------
-        // username/password login (Backend.CloudLogin).
-        private async Task DoLogin()
-        {
-            // The button is disabled while the request runs so that a second Return or click
-            // cannot start a parallel sign-in. The finally block always restores it.
-            SetMsg(LoginError, null);
-            LoginBtn.IsEnabled = false; LoginBtn.Content = "登录中…";
-            try
-            {
-                // Remember is sent as false whenever auto sign-in is checked, and auto sign-in
-                // carries the credential on its own, so at most one of the two flags is ever true.
-                // Checking auto sign-in also ticks the remember toggle.
-                Dictionary<string, object> st =
-                    await Backend.RunAsync(() => Backend.CloudLogin(LoginAccount.Text, LoginPassword.Password,
-                        LoginRemember.IsChecked == true && LoginAuto.IsChecked != true, LoginAuto.IsChecked == true));
-                // A result with ok false is shown inline and keeps the old Status. Only a
-                // successful result replaces Status and redraws.
-                if (Convert.ToBoolean(st["ok"]))
-                {
-                    Status = st;
-                    RenderStatus();
-                    Toast(Convert.ToString(st["message"]));
-                }
-                else
-                {
-                    SetMsg(LoginError, Convert.ToString(st["message"]));
-                }
-            }
-            catch (Exception ex)
-            {
-                SetMsg(LoginError, ex.Message);
-            }
-            finally
-            {
-                LoginBtn.IsEnabled = true; LoginBtn.Content = "登 录";
-            }
-        }
-
         // User-data cloud sync: reports that the feature is not available yet.
         private async Task CloudSyncUserData()
         {

@@ -31,22 +31,6 @@ namespace CalnoZa
 
         // ---------------- 备份（词典 + 表情 + UI） ----------------
 
-        async Task BackupAllAction()
-        {
-            var b = await Backend.BackupAll();
-            if (b == null) return;
-            // The backup result must contain "dicts" and "custom" arrays; only their counts are
-            // reported.
-            int nd = ((object[])b["dicts"]).Length, ne = ((object[])b["custom"]).Length;
-            string snap = Convert.ToString(b["snapshot"]);
-            // The snapshot suffix appears only when a path was returned, and only the bare file
-            // name without extension is shown.
-            string snapName = string.IsNullOrEmpty(snap) ? "" : System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetFileName(snap));
-            Toast(string.IsNullOrEmpty(snapName)
-                ? "已备份 " + nd + " 本词库 + " + ne + " 个自定义文件"
-                : "已备份 " + nd + " 本词库 + " + ne + " 个自定义文件 · 快照 " + snapName);
-        }
-
         void OpenDataDirAction()
         {
             try { Backend.OpenUserDir(); } catch (Exception e) { Toast(e.Message); }
@@ -54,63 +38,13 @@ namespace CalnoZa
 
         // ---------------- 词典 ----------------
 
-        async Task DictDeleteSnapshotAction(string file, long ts)
-        {
-            if (!ConfirmB("确认删除此备份？", "删除 " + FmtTime(ts) + " 的词典快照，文件不可恢复。")) return;
-            await Backend.CallObj("userword.backupdelete", ParamObj("file", file));
-            Toast("已删除");
-        }
-
-        async Task DictBackupAction(string name)
-        {
-            var r = await Backend.CallObj("userword.backup", ParamObj("dict", name));
-            if (!ReqOk(r, "备份失败")) return;
-            Toast("已备份");
-            DictOk.Visibility = Visibility.Collapsed;
-        }
-
         void DictExportAction(string name)
         {
             var dlg = new SaveFileDialog { Title = "导出用户词典", FileName = name + ".userdb.txt", Filter = "词典文本 (*.txt)|*.txt|所有文件 (*.*)|*.*" };
             bool? ok = dlg.ShowDialog(Win);
             if (ok != true) return;
             string dest = dlg.FileName;
-            Task.Run(() =>
-            {
-                // Export runs off the UI thread. An exception is turned into an ok=false result,
-                // so the continuation always gets a dictionary it can cast.
-                try { return (object)Backend.ExportUserDb(name, dest); }
-                catch (Exception e)
-                {
-                    var fail = new Dictionary<string, object>();
-                    fail["ok"] = false; fail["error"] = e.Message;
-                    return (object)fail;
-                }
-            }).ContinueWith(delegate (Task<object> t)
-            {
-                // The continuation runs on a pool thread, so the result is shown through the
-                // dispatcher.
-                var r = (Dictionary<string, object>)t.Result;
-                Win.Dispatcher.Invoke(delegate
-                {
-                    if (ReqOk(r, "导出失败")) Toast("已导出");
-                    else SetMsg(DictOk, Convert.ToString(r["error"]));
-                });
-            });
-        }
-
-        async Task DictRestoreAction(string file, long ts)
-        {
-            if (!ConfirmB("确认恢复此备份？", "将用 " + FmtTime(ts) + " 的词典快照覆盖当前数据；稍后会重新部署并导入。")) return;
-            SetMsg(DictOk, null);
-            // DictBusy stays set while the restore is awaited, which blocks a parallel import
-            // started from PickImportFile.
-            DictBusy = true;
-            var r = await Backend.CallObj("userword.restore", ParamObj("file", file));
-            DictBusy = false;
-            if (!ReqOk(r, "恢复失败")) return;
-            DictOk.Visibility = Visibility.Collapsed;
-            Toast("已恢复，正在部署…");
+            DictExportClick(name, dest);
         }
 
         void PickImportFile()
@@ -125,42 +59,7 @@ namespace CalnoZa
             bool? ok = dlg.ShowDialog(Win);
             if (ok != true) return;
             string src = dlg.FileName;
-            // The busy check comes after the file dialog, so a job that started while the dialog
-            // was open is still caught.
-            if (DictBusy) { Toast("任务进行中，请稍候"); return; }
-            DictBusy = true;
-            SetMsg(DictOk, null);
-            Task.Run<object>(delegate
-            {
-                // Blocking on .Result is acceptable here only because this runs on a pool thread
-                // rather than the UI thread.
-                return Backend.CallObj("userword.import", ParamObj("dict", target, "source", src, "mode", "merge")).Result;
-            }).ContinueWith(delegate (Task<object> t)
-            {
-                Win.Dispatcher.Invoke(delegate
-                {
-                    DictBusy = false;
-                    if (ReqOk((Dictionary<string, object>)t.Result, "导入失败")) Toast("已导入（" + ComboText(ImportTarget) + "）");
-                });
-            });
-        }
-
-        // ---------------- 云端同步 ----------------
-
-        public async Task SyncUserDataAction()
-        {
-            var r = await Backend.CallObj("cloud.sync_userdata", new Dictionary<string, object>());
-            if (!ReqOk(r, "同步失败")) return;
-            string sysv = Convert.ToString(r["sysword"]);
-            string imp = Convert.ToString(r["imported"]);
-            string sysStr = sysv == "merged" ? "更新了系统词库合并版"
-                          : sysv == "uploaded" ? "上传了系统词库"
-                          : "系统词库已是最新";
-            // A line count is shown only when the system lexicon was actually merged or uploaded.
-            string sysN = (sysv == "merged" || sysv == "uploaded")
-                ? "（" + Convert.ToInt64(r["sysLines"]).ToString("N0") + " 条）" : "";
-            string impStr = imp == "merged" ? "，并合并了云端词库" : "";
-            Toast(sysStr + sysN + impStr + "；用户句库已同步");
+            DictImportClick(target, src);
         }
 
         // ---------------- 更新 ----------------
@@ -265,43 +164,8 @@ namespace CalnoZa
             {
                 // Preferences are written in the background and any failure is ignored. The
                 // in-memory Prefs value already holds the new state either way.
-                try { Backend.Set(P(1, 0, 0, 0, on ? 1 : 0, 0, skipped)); } catch { }
+                try { Backend.SetUpdatePrefs(on, skipped); } catch { }
             });
-        }
-
-        async Task DoCheck(bool silent)
-        {
-            if (!silent)
-            {
-                SetMsg(UpdateError, null); SetMsg(UpdateOk, null); BtnCheckUpdate.IsEnabled = false;
-            }
-            try
-            {
-                var r = await Backend.CallObj("update.check");
-                // A non-zero code ends the check. The server message shows only on a manual check,
-                // and the finally block still re-enables the button.
-                if (Convert.ToInt64(r["code"]) != 0) { if (!silent) SetMsg(UpdateError, Convert.ToString(r["message"])); return; }
-                Dictionary<string, object> info = (Dictionary<string, object>)r["data"];
-                UpdateInfo = info;
-
-                string skipped = Convert.ToString(Prefs["skipped_version"]);
-                // A version counts as skipped when no update is offered, or when it equals the
-                // stored skipped version and is not forced. A forced update is always shown, even
-                // if the user skipped that version.
-                bool skippedVer = !Convert.ToBoolean(info["hasUpdate"])
-                    || (skipped.Length > 0 && skipped == Convert.ToString(info["version"])
-                        && !Convert.ToBoolean(info["forceUpdate"]));
-                // Silent checks stay quiet for a skipped version. Manual checks still render the
-                // card, so the user can see it.
-                if (silent && skippedVer) return;
-
-                if (!silent) SetMsg(UpdateOk, null);
-                RenderUpdateCard();
-            }
-            finally
-            {
-                if (!silent) BtnCheckUpdate.IsEnabled = true;
-            }
         }
 
         void RenderUpdateCard()
@@ -332,13 +196,12 @@ namespace CalnoZa
         {
             if (Updating || UpdateInfo == null) return;
             SetMsg(UpdateError, null);
-            var r = await Backend.CallObj("update.precheck");
-            // The reply counts as "running" only when it is non-null, has code 0 and has a true
-            // data flag. Any other reply goes straight to install without asking.
-            bool running = r != null && Convert.ToInt64(r["code"]) == 0 && Convert.ToBoolean(r["data"]);
+            // The input method counts as running while a CalnoZaServer process exists; otherwise
+            // the install goes ahead without asking.
+            bool running = System.Diagnostics.Process.GetProcessesByName("CalnoZaServer").Length > 0;
             if (running)
             {
-                if (!ConfirmB("中文输入法正在运行", "安装新版本需要保证输入法处于空闲状态。\n\n是否尝试结束 ime.exe 进程？\n建议先退出输入法（托盘图标 ⌘ → 退出输入法）。"))
+                if (!await ConfirmAsync("中文输入法正在运行", "安装新版本需要保证输入法处于空闲状态。\n\n是否尝试结束 ime.exe 进程？\n建议先退出输入法（托盘图标 ⌘ → 退出输入法）。", "继续安装"))
                     return;
             }
             // Updating is set before the download starts, so a second click returns early in the
@@ -396,22 +259,6 @@ namespace CalnoZa
                 ProgressText.Text = "更新失败";
                 SetMsg(UpdateError, message);
             }
-        }
-
-        async Task SkipVersion()
-        {
-            if (UpdateInfo == null) return;
-            string ver = Convert.ToString(UpdateInfo["version"]);
-            Prefs["skipped_version"] = ver;
-            await Task.Run(delegate
-            {
-                // This writes the same settings record as SaveAutoCheck, keeping the current
-                // auto-check flag and replacing only the skipped version. Here an exception is not
-                // caught and is raised from the await.
-                Backend.Set(P(1, 0, 0, 0, Convert.ToInt64(Prefs["auto_check"]), 0, ver));
-            });
-            UpdateCard.Visibility = Visibility.Collapsed; UptodateCard.Visibility = Visibility.Visible; ShowUpdateBadge(false);
-            Toast("已跳到此版本的更新提醒");
         }
 
         static string HtmlToText(string html)
@@ -498,7 +345,7 @@ namespace CalnoZa
                 // The URL is copied into a loop-local variable so each click handler captures its
                 // own link.
                 string url = l[1];
-                var b = MkBtn(l[0], "BtnLink", delegate { OpenUrl(url); });
+                var b = MkBtn(l[0], "BtnLink", delegate { OpenLink(url); });
                 // Every button after the first gets a left gap, so the row has no leading margin.
                 if (!first) b.Margin = new Thickness(18, 0, 0, 0);
                 first = false;

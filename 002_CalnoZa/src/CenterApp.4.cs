@@ -63,11 +63,12 @@ internal partial class CenterApp {
     }
 
     private async void LoginAction() {
-        await DoLogin();
+        await Login();
     }
 
-    private async void SyncUserDataAction() {
-        await CloudSyncUserData();
+    // The dictionary view's sync; the deep link and the start-up routine call it.
+    private Task SyncUserDataAction() {
+        return SyncDicts();
     }
 
     private async void LogoutAction() {

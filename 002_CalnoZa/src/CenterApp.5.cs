@@ -112,7 +112,7 @@ namespace CalnoZa
             catch (Exception e) { SetMsg(SettingsError, e.Message); }
         }
 
-        private async void BackupAll() { await BackupAllAction(); }
+        private async void BackupAll() { await DictBackupAction(); }
 
         private async void SyncUserData() { await SyncUserDataAction(); }
 

@@ -87,10 +87,10 @@ namespace CalnoZa {
                     DictBusy = false;
                     if (t.IsFaulted) { SetMsg(DictError, t.Exception.InnerException.Message); return; }
                     string imported = "";
-                    // If the result is not a dictionary with an "imported" key, imported stays
+                    // If the result is not a dictionary with a "count" key, imported stays
                     // empty and the shorter message is shown.
                     var dict = t.Result as Dictionary<string, object>;
-                    if (dict != null && dict.ContainsKey("imported")) imported = Convert.ToString(dict["imported"]);
+                    if (dict != null && dict.ContainsKey("count")) imported = Convert.ToString(dict["count"]);
                     SetMsg(DictOk, imported.Length > 0 ? string.Format("导入完成：合并 {0} 条词条到 {1}", imported, target) : "导入完成：" + target);
                     DictLoaded = false; LoadDict();
                 })));

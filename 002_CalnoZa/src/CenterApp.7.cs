@@ -21,12 +21,12 @@ namespace CalnoZa
             SetMsg(DictError, null);
             try
             {
-                // The result is treated as optional: only a dictionary carrying "dir" adds the
+                // The result is treated as optional: only a dictionary carrying "syncDir" adds the
                 // folder to the message; any other shape still reports success.
                 object result = await Task.Run<object>(() => Backend.SyncUserData());
                 string dir = "";
                 var map = result as Dictionary<string, object>;
-                if (map != null && map.ContainsKey("dir")) dir = Convert.ToString(map["dir"]);
+                if (map != null && map.ContainsKey("syncDir")) dir = Convert.ToString(map["syncDir"]);
                 SetMsg(DictOk, dir.Length > 0 ? "同步完成：" + dir : "同步完成");
                 // Lists are reloaded only after a successful sync, so a sync failure leaves the
                 // old lists on screen and shows the error instead.
@@ -107,7 +107,7 @@ namespace CalnoZa
             {
                 // On success the flags are not reset here; Updating stays true, so repeated clicks
                 // are ignored while the install proceeds.
-                await Task.Run(() => RunUpdate());
+                await Task.Run(() => BeginUpdateDownload());
             }
             catch (Exception error)
             {

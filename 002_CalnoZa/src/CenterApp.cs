@@ -176,9 +176,8 @@ namespace CalnoZa {
                 Win.Hide();
             };
 
-            // This is fire-and-forget (async void). StartupAsync catches its own exceptions, logs
-            // them and shows a toast.
-            StartupAsync();
+            // This is fire-and-forget (async void); the window is already up while it runs.
+            StartActivateHidden();
         }
 
         private void ParseArgs(string[] args) {
@@ -285,7 +284,7 @@ namespace CalnoZa {
             }
             ShowAndActivate(view);
             // A sync is honoured only with the dict view. Before the dictionary list has loaded it
-            // is only flagged, and StartupAsync runs it once loading is done.
+            // is only flagged, and LoadDicts runs it once loading is done.
             if (sync && view == "dict") { if (DictLoaded) SyncUserDataAction(); else PendingSync = true; }
         }
 
@@ -323,94 +322,6 @@ namespace CalnoZa {
         };
 
         // ═══════════════════════════════════ 启动流程 ═══════════════════════════════════
-
-        private async void StartupAsync() {
-            try {
-                // Without the Output folder nothing can be installed or synced. The login page and
-                // status are shown, and startup stops there.
-                if (!Directory.Exists(System.IO.Path.Combine(Backend.Root, "Output"))) {
-                    Toast("未检测到安装包 Output", "err");
-                    CloudError.Visibility = Visibility.Visible;
-                    ShowLoginPage(); RefreshStatus();
-                    return;
-                }
-                if (VersionCheck.IsCenterCurrent(Backend.ManifestPath)) {
-                    var status = await Backend.ReadOnlyTask<Dictionary<string, object>>(delegate () { return Backend.GetStatus(); });
-                    Status = status;
-                    string zipName = Convert.ToString(status["zipName"]);
-                    // When not signed in, the window is forced visible even under --tray, because
-                    // the sign-in prompt needs it. Declining leaves the user on the input page
-                    // without cloud features.
-                    if (!Convert.ToBoolean(status["authed"])) {
-                        Win.Show();
-                        if (Win.WindowState == WindowState.Minimized) Win.WindowState = WindowState.Normal;
-                        var ok = await EnsureOnlineIdentityAsync(false, false, "登录 CalnoZa 账号", "登录后可用云同步与自动升级。使用你的 CalnoZa 账号。");
-                        if (!ok) { Toast("请先登录 CalnoZa 账号"); ActivateView("input"); RefreshStatus(); return; }
-                    }
-                    ShowLoginPage();
-                    await RunWhenVisible(delegate () { return StartSilentAutoUpdateAsync(); });
-                    if (Convert.ToBoolean(status["autoLogin"])) {
-                        ShowAutoLoginToast();
-                        // A 560 ms delay lets the auto-login toast show before the account read
-                        // and sync begin.
-                        await Task.Delay(TimeSpan.FromMilliseconds(560));
-                        var rec = await Backend.ReadOnlyTask<Dictionary<string, object>>(delegate () { return Backend.GetAccount(); });
-                        var res = await Backend.ReadOnlyTask<Dictionary<string, object>>(delegate () { return Backend.SyncUserData(""); });
-                        if (!Convert.ToBoolean(res["ok"])) {
-                            Toast(Convert.ToString(res["summary"]), "err");
-                            CloudError.Visibility = Visibility.Visible; CloudErrorText.Text = Convert.ToString(res["summary"]);
-                            ShowLoginPage();
-                        } else {
-                            Backend.EnsureSchema(zipName);
-                            // An empty username falls back to a generic label, so toasts and the
-                            // tray message never show a blank name.
-                            var uname = Convert.ToString(rec["username"]); if (uname == "") uname = "云端账号";
-                            await Backend.ReadOnlyTask<object>(delegate () { return Backend.SwitchAccountImmediately(uname); });
-                            ActivateView(initialView);
-                            var badge = Convert.ToBoolean(res["firstSync"]) ? "云端数据 · 已初始化" : "云端数据 · 已开启";
-                            tray.Notify(WindowTitle, uname + " 已登录 · " + FriendlyTime(Convert.ToString(rec["loginAt"])), "Info");
-                            await Task.Delay(TimeSpan.FromMilliseconds(300));
-                            Toast("已自动登录账号：" + uname + " · " + badge);
-                            await Task.Delay(TimeSpan.FromMilliseconds(600));
-                            var bJoined = CloudNotices(res);
-                            Toast(bJoined != "" ? bJoined : Convert.ToString(res["summary"]), "info", 6500);
-                        }
-                    } else {
-                        ActivateView(initialView);
-                    }
-                    RefreshStatus();
-                    await LoadDictAsync();
-                    DictLoaded = true;
-                    while (Updating) await Task.Delay(80);
-                    // A sync requested on the command line or over the pipe before the dictionary
-                    // list finished loading runs here, once, and then PendingSync is cleared.
-                    if (initialSync || PendingSync) { SyncUserDataAction(); PendingSync = false; }
-                } else {
-                    Win.Show();
-                    if (Win.WindowState == WindowState.Minimized) Win.WindowState = WindowState.Normal;
-                    DisplayActivityPrompt msg = new DisplayActivityPrompt("初始化引导程序", "数据即将准备就绪，长时间未操作自动退出。", "退出", "开始使用");
-                    // If the user chooses exit, or the prompt returns false, the app shuts down
-                    // before any first-time ingest runs.
-                    TaskCompletionSource<bool> go = msg.ShowActivityPrompt("奔跑吧兄弟", true); bool ok = await go.Task;
-                    if (!ok) { ExitApp(); return; }
-                    PSCharm charm = await Backend.ReadOnlyTask<PSCharm>(() => Backend.IngestLean(Backend.Root));
-                    Status = await Backend.ReadOnlyTask<Dictionary<string, object>>(() => Backend.GetStatus());
-                    Settings = NormalizeSettings(Backend.GetInputSettings()); Prefs = Backend.GetUpdatePrefs();
-                    ApplyThemeFromSettings();
-                    ActivateView(initialView);
-                    await VersionCheck.WriteMachineManifestToDeviceAsync(Backend.Root);
-                    await LoadDictAsync();
-                    DictLoaded = true;
-                    // Updating is cleared before the silent update check, so the update started
-                    // below is not mistaken for one already running.
-                    Updating = false;
-                    await StartSilentAutoUpdateAsync();
-                }
-            } catch (Exception ex) {
-                await Backend.ReadOnlyTask<string>(() => Backend.AppendLog(ex.ToString()));
-                Toast("启动失败：" + ex.Message, "err");
-            }
-        }
 
         // ─────────────────── 自动升级 ───────────────────
         private void HandleAutoUpdateInfo(Dictionary<string, object> info) {
@@ -474,7 +385,7 @@ namespace CalnoZa {
             // Only the settings dictionary is saved, on a background task. The toast appears after
             // the save finishes, and a failure shows an error toast without reverting the theme
             // already applied.
-            try { await Backend.ReadOnlyTask<bool>(() => { Backend.SaveInputSettings(Settings); return true; }); Toast("外观已更新"); }
+            try { await Task.Run(() => Backend.SaveInputSettings(Settings, false)); Toast("外观已更新"); }
             catch (Exception ex) { Toast("保存失败：" + ex.Message, "err"); }
         }
     }

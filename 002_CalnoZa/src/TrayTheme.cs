@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -171,6 +172,134 @@ namespace CalnoZa
             path.AddArc(r.X, r.Bottom - d, d, d, 90f, 90f);
             path.CloseFigure();
             return path;
+        }
+    }
+
+    /// <summary>
+    /// Menu item that paints its own glyph, check mark and submenu arrow, since the menus run with
+    /// no image or check margin. The Glyph bitmap belongs to the caller, who disposes it.
+    /// </summary>
+    internal sealed class TrayMenuItem : ToolStripMenuItem
+    {
+        public TrayPalette Pal;
+        public bool ShowArrow;
+        public Bitmap Glyph;
+        public bool IsCurrent;
+
+        public TrayMenuItem(string text) : base(text)
+        {
+        }
+
+        public override Size GetPreferredSize(Size constrainingSize)
+        {
+            // 40 pixels on the left for the glyph, 32 on the right for the check or the arrow.
+            Size s = base.GetPreferredSize(constrainingSize);
+            return new Size(s.Width + 72, Math.Max(s.Height, 32));
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            ToolStripRenderer r = Owner.Renderer;
+            r.DrawMenuItemBackground(new ToolStripItemRenderEventArgs(g, this));
+            if (Glyph != null) g.DrawImage(Glyph, 14, (Height - Glyph.Height) / 2, Glyph.Width, Glyph.Height);
+            r.DrawItemText(new ToolStripItemTextRenderEventArgs(g, this, Text, new Rectangle(40, 0, Width - 72, Height),
+                Pal.Text, Font, TextFormatFlags.Left | TextFormatFlags.VerticalCenter));
+            if (IsCurrent)
+            {
+                int x = Width - 28, y = Height / 2;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                using (Pen pen = new Pen(Pal.Accent, 2f))
+                {
+                    g.DrawLines(pen, new Point[] { new Point(x, y), new Point(x + 4, y + 4), new Point(x + 12, y - 4) });
+                }
+            }
+            if (ShowArrow)
+                r.DrawArrow(new ToolStripArrowRenderEventArgs(g, this, new Rectangle(Width - 26, 0, 12, Height),
+                    Enabled ? Pal.Text : Pal.Muted, ArrowDirection.Right));
+        }
+    }
+
+    /// <summary>
+    /// Menu header with the product name, the version and whether the engine runs. It draws
+    /// itself and cannot be selected.
+    /// </summary>
+    internal sealed class TrayHeaderItem : ToolStripItem
+    {
+        public TrayPalette Pal;
+        public string Version;
+        public bool Running;
+
+        public override bool CanSelect { get { return false; } }
+
+        public override Size GetPreferredSize(Size constrainingSize)
+        {
+            return new Size(260, 54);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            using (SolidBrush bg = new SolidBrush(Pal.Surface))
+            {
+                g.FillRectangle(bg, 0, 0, Width, Height);
+            }
+            using (Font bold = new Font(Font, FontStyle.Bold))
+            {
+                TextRenderer.DrawText(g, "CalnoZa", bold, new Point(14, 8), Pal.Text);
+            }
+            TextRenderer.DrawText(g, "版本 " + Version, Font, new Point(14, 29), Pal.Muted);
+            string state = Running ? "运行中" : "已停止";
+            int x = Width - TextRenderer.MeasureText(state, Font).Width - 14;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (SolidBrush dot = new SolidBrush(Running ? Pal.Accent : Pal.Muted))
+            {
+                g.FillEllipse(dot, x - 12, 15, 8, 8);
+            }
+            TextRenderer.DrawText(g, state, Font, new Point(x, 10), Running ? Pal.Text : Pal.Muted);
+        }
+    }
+
+    internal static class TrayGlyphs
+    {
+        /// <summary>
+        /// A 16x16 bitmap of one Segoe MDL2 Assets glyph in the given colour; the caller disposes it.
+        /// </summary>
+        public static Bitmap Make(string glyph, Color colour)
+        {
+            Bitmap bm = new Bitmap(16, 16);
+            using (Graphics g = Graphics.FromImage(bm))
+            using (Font f = new Font("Segoe MDL2 Assets", 12f, GraphicsUnit.Pixel))
+            using (SolidBrush b = new SolidBrush(colour))
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                g.DrawString(glyph, f, b, new RectangleF(0, 0, 16, 16), sf);
+            }
+            return bm;
+        }
+    }
+
+    internal static class TrayIcons
+    {
+        /// <summary>
+        /// The tray icon: an accent tile when the engine runs, a grey one when it is stopped.
+        /// </summary>
+        public static Bitmap Draw(bool running, int size)
+        {
+            Bitmap bm = new Bitmap(size, size);
+            using (Graphics g = Graphics.FromImage(bm))
+            using (GraphicsPath path = TrayRenderer.Round(new Rectangle(1, 1, size - 2, size - 2), size / 5))
+            using (SolidBrush tile = new SolidBrush(ColorTranslator.FromHtml(running ? "#EB6325" : "#8A817B")))
+            using (Font f = new Font("Microsoft YaHei UI", size * 0.55f, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                g.FillPath(tile, path);
+                g.DrawString("中", f, Brushes.White, new RectangleF(0, 0, size, size), sf);
+            }
+            return bm;
         }
     }
 }
