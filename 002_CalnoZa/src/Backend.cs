@@ -925,6 +925,11 @@ namespace CalnoZa
         {
             var saved = ReadJsonFile(Path.Combine(UserDir, "settings.json"));
             if (saved != null && saved.ContainsKey("schemaList") && saved["schemaList"] != null) return saved;
+            return DefaultInputSettings();
+        }
+
+        public static Dictionary<string, object> DefaultInputSettings()
+        {
             return new Dictionary<string, object>
             {
                 { "schemaList", new List<object>((IEnumerable<object>)DefaultSchemas) },

@@ -211,7 +211,10 @@ namespace CalnoZa
             SetMsg(UpdateOk, null);
             ProgressWrap.Visibility = Visibility.Visible; ProgressFill.Width = 0;
             ProgressText.Text = "准备下载…";
-            BeginUpdateDownload();
+            // StartUpdate checks with the service before its download thread starts; that check
+            // stays off the UI thread and its failure ends like a failed download.
+            try { await Task.Run(() => BeginUpdateDownload()); }
+            catch (Exception ex) { UpdateProgress("error", 0, 0, ex.Message); }
         }
 
         void BeginUpdateDownload()

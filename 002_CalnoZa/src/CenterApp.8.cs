@@ -232,16 +232,10 @@ namespace CalnoZa
         // ========================================================= settings =========================================================
         // Backend.GetInputSettings made usable: schemaList as a List<object> that ToggleSchema and
         // SaveSettings cast (the JSON reader gives an ArrayList), and keys an older settings.json
-        // lacks filled with the defaults Backend.GetInputSettings gives when nothing is saved.
+        // lacks filled with Backend's defaults.
         private static Dictionary<string, object> NormalizeSettings(Dictionary<string, object> settings)
         {
-            Dictionary<string, object> defaults = new Dictionary<string, object>
-            {
-                { "pageSize", 5 }, { "colorScheme", Backend.ProductId }, { "colorSchemeDark", "calnoza_dark" },
-                { "horizontal", false }, { "fontPoint", 14 }, { "inlinePreedit", false }, { "theme", "system" },
-                { "shiftBehavior", "commit_code" },
-            };
-            foreach (KeyValuePair<string, object> kv in defaults)
+            foreach (KeyValuePair<string, object> kv in Backend.DefaultInputSettings())
                 if (!settings.ContainsKey(kv.Key)) settings[kv.Key] = kv.Value;
             settings["schemaList"] = new List<object>(SchemaList(settings));
             return settings;
