@@ -78,12 +78,13 @@ namespace CalnoZa.Tests
         {
             Install.Commit("nihao");
             string db = Path.Combine(Install.UserDir, "luna_pinyin.userdb");
+            int asides = Directory.GetDirectories(Install.UserDir, "luna_pinyin.userdb.bak-*").Length;
             string bad = Install.Temp("bad.txt");
             File.WriteAllText(bad, "只有词条没有编码\n");
             var r = Bridge("dict-replace", "luna_pinyin", bad);
             Assert.Equal(1, r.Code);
             Assert.Contains("格式异常", r.Out);
-            Assert.Empty(Directory.GetDirectories(Install.UserDir, "luna_pinyin.userdb.bak-*"));
+            Assert.Equal(asides, Directory.GetDirectories(Install.UserDir, "luna_pinyin.userdb.bak-*").Length);
 
             string good = Install.Temp("good.txt");
             File.WriteAllText(good, "# 注释\n你好\tni hao\t9\n世界\tshi jie\n");

@@ -873,7 +873,7 @@ namespace CalnoZa
                 string text = File.ReadAllText(path, Encoding.UTF8);
                 if (text.Trim().Length > 0)
                 {
-                    lines.AddRange(Regex.Split(text, "\r?\n"));
+                    lines.AddRange(Regex.Split(text.TrimEnd('\r', '\n'), "\r?\n"));
                     for (int i = 0; i < lines.Count; ++i)
                         if (Regex.IsMatch(lines[i], @"^patch:\s*(#.*)?$")) { patchIdx = i; break; }
                     if (patchIdx < 0)
