@@ -47,17 +47,17 @@ namespace CalnoZa
         /// wrong colour or the loops throw IndexOutOfRangeException.
         /// </summary>
         private static readonly string[] LightColors = {
-            "#f7f5f3", "#ffffff", "#fcfbfa", "#2f2924", "#9c918a", "#eae6e3", "#eb6325", "#d5541b",
+            "#f7f5f3", "#ffffff", "#fcfbfa", "#f3f0ee", "#2f2924", "#9c918a", "#eae6e3", "#eb6325", "#d5541b",
             "#fff2ea", "#2e9e5b", "#e9f7ef", "#d64545", "#fdeeec" };
         private static readonly string[] DarkColors = {
-            "#241c17", "#30241f", "#382b24", "#efe9e6", "#8e827a", "#50413a", "#f6823b", "#faa560",
+            "#241c17", "#30241f", "#382b24", "#44362f", "#efe9e6", "#8e827a", "#50413a", "#f6823b", "#faa560",
             "#46301f", "#5cc98a", "#263a2c", "#f08a8a", "#46292a" };
         /// <summary>
         /// "Scrim" is not in this list because it needs an alpha channel. Init and Apply set it
         /// separately.
         /// </summary>
         private static readonly string[] Keys = {
-            "Bg", "Surface", "Surface2", "Text", "Muted", "Border", "Accent", "AccentStrong",
+            "Bg", "Surface", "Surface2", "Surface3", "Text", "Muted", "Border", "Accent", "AccentStrong",
             "AccentSoft", "Ok", "OkSoft", "Err", "ErrSoft" };
 
         /// <summary>
