@@ -126,6 +126,25 @@ namespace CalnoZa.Tests
         public void AccountRules()
         {
             Assert.Equal("账号或密码错误", Assert.Throws<Exception>(() => Backend.Login(CloudFixture.Account, "wrong", true, true)).Message);
+            // A 200 answer that is not the service's envelope is an error, not a crash.
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            string page = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            var h = new HttpListener();
+            h.Prefixes.Add(page);
+            h.Start();
+            h.BeginGetContext(ar =>
+            {
+                var c = h.EndGetContext(ar);
+                byte[] b = Encoding.UTF8.GetBytes("<html>");
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            }, null);
+            string member = Backend.MemberBase;
+            Backend.MemberBase = page;
+            try { Assert.Equal("HTTP 200: <html>", Assert.Throws<Exception>(() => LoginRemembered()).Message); }
+            finally { Backend.MemberBase = member; h.Close(); }
             // The refresh token saved before a swap is dead at the service.
             LoginRemembered();
             byte[] stale = File.ReadAllBytes(UserFile("auth", "token.bin"));

@@ -294,7 +294,10 @@ namespace CalnoZa
                 }
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                    return ParseEnvelope(sr.ReadToEnd(), 200);
+                {
+                    string text = sr.ReadToEnd();
+                    return ParseEnvelope(text, 200) ?? Fail("status", 200, text);
+                }
             }
             catch (WebException ex)
             {
@@ -724,6 +727,8 @@ namespace CalnoZa
                 new Dictionary<string, object> { { "account", Convert.ToString(creds["account"]) }, { "password", Convert.ToString(creds["password"]) } }, null);
             if (!rLogin.Ok)
             {
+                // Only a refused account clears the saved credentials; a network or server failure keeps them.
+                if (!IsAuthFailure(rLogin)) throw new Exception("自动登录失败：" + FriendlyAuthError(rLogin));
                 ClearAuth();
                 throw new Exception("自动登录失败，保存的凭据已清除：" + FriendlyAuthError(rLogin));
             }
@@ -1075,8 +1080,10 @@ namespace CalnoZa
             var psi = new ProcessStartInfo(exe, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = InstallDir };
             using (var p = Process.Start(psi))
             {
-                string output = p.StandardOutput.ReadToEnd();
+                // Output is read alongside the wait, so a bridge that stalls still meets the timeout.
+                var reading = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(180000)) { try { p.Kill(); } catch { } throw new Exception("任务超时，请稍后重试"); }
+                string output = reading.Result;
                 object parsed = null;
                 try { parsed = Json.Deserialize<object>(output); } catch { }
                 var dict = parsed as Dictionary<string, object>;

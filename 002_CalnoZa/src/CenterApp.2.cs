@@ -420,8 +420,9 @@ namespace CalnoZa
             {
                 // The returned Task is not awaited, so an exception that escapes Login is not
                 // observed here. Login catches its own exceptions, and e.Handled stops the
-                // Return key from reaching other handlers.
-                if (e.Key == Key.Return) { e.Handled = true; Login(); }
+                // Return key from reaching other handlers. A disabled button means a sign-in is
+                // running, so Return starts no second one.
+                if (e.Key == Key.Return) { e.Handled = true; if (LoginBtn.IsEnabled) Login(); }
             };
             LoginAccount.KeyDown += (s, e) =>
             {

@@ -195,6 +195,9 @@ namespace CalnoZa
         async void StartInstall()
         {
             if (Updating || UpdateInfo == null) return;
+            // Updating is set before the confirm dialog and the download, so a second click returns
+            // early in the guard above. A declined dialog and the done and error phases clear it.
+            Updating = true;
             SetMsg(UpdateError, null);
             // The input method counts as running while a CalnoZaServer process exists; otherwise
             // the install goes ahead without asking.
@@ -202,11 +205,8 @@ namespace CalnoZa
             if (running)
             {
                 if (!await ConfirmAsync("中文输入法正在运行", "安装新版本需要保证输入法处于空闲状态。\n\n是否尝试结束 ime.exe 进程？\n建议先退出输入法（托盘图标 ⌘ → 退出输入法）。", "继续安装"))
-                    return;
+                { Updating = false; return; }
             }
-            // Updating is set before the download starts, so a second click returns early in the
-            // guard above. The done and error phases clear it again.
-            Updating = true;
             BtnInstall.IsEnabled = false; BtnSkip.IsEnabled = false;
             SetMsg(UpdateOk, null);
             ProgressWrap.Visibility = Visibility.Visible; ProgressFill.Width = 0;

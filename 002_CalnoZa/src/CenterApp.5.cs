@@ -99,6 +99,7 @@ namespace CalnoZa
                 // Any failure reading the active schema is swallowed and leaves it empty, because
                 // the settings are already written at this point.
                 try { active = await Task.Run(delegate { return Backend.ActiveSchema(); }); } catch { }
+                SetMsg(SettingsOk, null);
                 // The check runs only when both names are known, so a failed or empty ActiveSchema
                 // lookup never turns a completed save into an error.
                 if (active.Length > 0 && want.Length > 0 && active != want)
@@ -109,7 +110,7 @@ namespace CalnoZa
                         + (active.Length > 0 ? "；引擎已加载：" + SchemaName(active) : "")
                         + "。打字时按 F4 可临时切换。");
             }
-            catch (Exception e) { SetMsg(SettingsError, e.Message); }
+            catch (Exception e) { SetMsg(SettingsOk, null); SetMsg(SettingsError, e.Message); }
         }
 
         private async void BackupAll() { await DictBackupAction(); }

@@ -123,10 +123,11 @@ namespace CalnoZa
             if (UpdateInfo == null) return;
             string version = Convert.ToString(UpdateInfo["version"]);
             // The skip is recorded locally before the backend call, so a failing call still leaves
-            // the version skipped for this session.
+            // the version skipped for this session; its error is shown on the card.
             Prefs["skipped_version"] = version;
             bool auto = Convert.ToBoolean(Prefs["auto_check"]);
-            await Task.Run(() => Backend.SetUpdatePrefs(auto, version));
+            try { await Task.Run(() => Backend.SetUpdatePrefs(auto, version)); }
+            catch (Exception error) { SetMsg(UpdateError, error.Message); return; }
             UpdateCard.Visibility = Visibility.Collapsed;
             ShowUpdateBadge(false);
             Toast("已跳过版本 " + version);

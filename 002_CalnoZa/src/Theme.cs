@@ -240,7 +240,10 @@ namespace CalnoZa
             Trigger linkHover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             // Same as ResSet; written out directly here.
             linkHover.Setters.Add(Set(Control.ForegroundProperty, new DynamicResourceExtension("AccentStrong")));
-            linkHover.Setters.Add(Set(TextBlock.TextDecorationsProperty, TextDecorations.Underline));
+            // TextDecorations does not inherit into the presented text, so hover swaps in a
+            // template whose TextBlock carries the underline.
+            linkHover.Setters.Add(Set(ContentControl.ContentTemplateProperty, XamlReader.Parse(
+                "<DataTemplate " + XamlNs + "><TextBlock Text=\"{Binding}\" TextDecorations=\"Underline\"/></DataTemplate>")));
             link.Triggers.Add(linkHover);
 
             // --- TextBox (recessed, web-like) ---
@@ -251,7 +254,7 @@ namespace CalnoZa
             input.Setters.Add(ResSet(Control.BackgroundProperty, "Surface2"));
             input.Setters.Add(ResSet(Control.BorderBrushProperty, "Border"));
             input.Setters.Add(Set(Control.BorderThicknessProperty, new Thickness(1)));
-            // CaretBrush belongs to TextBoxBase, so CloneFor drops it for PasswordBox.
+            // CaretBrush belongs to TextBoxBase; PasswordBox shares it, so CloneFor keeps it.
             input.Setters.Add(ResSet(TextBoxBase.CaretBrushProperty, "Accent"));
             // Focus is tested with IsKeyboardFocusWithin because keyboard focus sits on the inner
             // text host, not on the TextBox itself.
@@ -260,8 +263,8 @@ namespace CalnoZa
             focus.Setters.Add(ResSet(Control.BorderBrushProperty, "Accent"));
             input.Triggers.Add(focus);
 
-            // The PasswordBox style keeps the padding, colours, border, template and focus
-            // trigger. It loses the caret colour, which is owned by TextBoxBase.
+            // The PasswordBox style keeps the padding, colours, caret colour, border, template and
+            // focus trigger.
             Res["Pwd"] = CloneFor(input, typeof(PasswordBox));
 
             // --- ComboBox ---
@@ -331,10 +334,9 @@ namespace CalnoZa
             foreach (SetterBase sb in src.Setters)
             {
                 Setter se = sb as Setter;
-                // A setter is kept only if its property's owner type is assignable from the target
-                // type. Control.* properties survive for PasswordBox; TextBoxBase.CaretBrush does
-                // not.
-                if (se != null && se.Property.OwnerType.IsAssignableFrom(t))
+                // A setter is kept only if the target type has its property, directly or through an
+                // owner it was added to: Control.* properties and CaretBrush survive for PasswordBox.
+                if (se != null && System.ComponentModel.DependencyPropertyDescriptor.FromProperty(se.Property, t) != null)
                     s.Setters.Add(new Setter(se.Property, se.Value));
             }
             foreach (TriggerBase tb in src.Triggers)
@@ -507,7 +509,8 @@ namespace CalnoZa
             t.VisualTree = bd;
 
             // focus ring
-            Trigger ft = new Trigger { Property = UIElement.IsKeyboardFocusWithinProperty, Value = true };
+            // The toggle is not focusable, so the ring follows keyboard focus in the ComboBox.
+            DataTrigger ft = new DataTrigger { Binding = new Binding("IsKeyboardFocusWithin") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ComboBox), 1) }, Value = true };
             // This trigger targets the element named "Bd". The name is assigned just below, before
             // the template is first applied and sealed, so the lookup still resolves.
             ft.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("Accent"), "Bd"));

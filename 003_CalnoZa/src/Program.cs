@@ -1283,9 +1283,9 @@ namespace CalnoZa
             {
                 var profiles = (ITfProfiles)new TfProfilesClass();
                 Guid c0 = TipClsid; ushort l0; Guid p0;
-                // On success the CLSID of the active profile comes back in c0; on failure tip
-                // stays empty.
-                if (profiles.GetActiveLanguageProfile(ref c0, out l0, out p0) == 0) active = c0.ToString("B");
+                // The CLSID is input only; this IME counts as active only when its active profile
+                // comes back in p0. Otherwise tip stays empty.
+                if (profiles.GetActiveLanguageProfile(ref c0, out l0, out p0) == 0 && p0 == TipProfile) active = c0.ToString("B");
                 Marshal.ReleaseComObject(profiles);
             }
             catch { }
@@ -1438,9 +1438,10 @@ namespace CalnoZa
                     try
                     {
                         Guid clsid2 = TipClsid, profile2 = TipProfile;
-                        // Profile type 1 is an input processor, as the comment above says; success
-                        // here overrides a failed ActivateLanguageProfile.
-                        int hr2 = pmgr.ActivateProfile(1, 0x0804, ref clsid2, ref profile2, IntPtr.Zero, 6);
+                        // Profile type 1 is an input processor, as the comment above says; flags 5
+                        // enable the profile whatever the current language. Success here overrides a
+                        // failed ActivateLanguageProfile.
+                        int hr2 = pmgr.ActivateProfile(1, 0x0804, ref clsid2, ref profile2, IntPtr.Zero, 5);
                         trace += "mgr=0x" + hr2.ToString("X8") + ";";
                         if (hr2 == 0) { hr = 0; via = "ActivateProfile"; }
                     }
